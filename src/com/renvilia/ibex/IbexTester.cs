@@ -73,6 +73,7 @@ namespace Ibex
             Console.WriteLine("\t-line-height-normal [value]  set UserAgent.LineHeightNormal");
          Console.WriteLine("\t-msri [value]\t               set UserAgent.MaxSpanRearrangeIterations");
          Console.WriteLine("\t-pdf-version [1.3|1.4|1.5]   set PDF Version for FODocument");
+         Console.WriteLine("\t-sql                         create sql.pdf from the pubs employee table, with sqltemplate.xsl");
    }
 
    public string RetrieveRowsWithDataTable() {
@@ -141,10 +142,10 @@ namespace Ibex
          System.Security.Policy.Evidence e = 0.GetType().Assembly.Evidence;
          xslTransformer.Load(stylesheetDoc, resolver, e);
 
-         Stream stream = new MemoryStream();
+         Stream stream = new System.IO.FileStream(foFile, System.IO.FileMode.Create, System.IO.FileAccess.Write);
          
-         xslTransformer.Transform(xmlDoc, argList, new System.IO.FileStream(foFile, System.IO.FileMode.Create, System.IO.FileAccess.Write), resolver);
-         
+         xslTransformer.Transform(xmlDoc, argList, stream, resolver);
+         stream.Close();
          Logger.getLogger().info("XSLT transform completed");
       }
       catch(Exception e) {
@@ -181,6 +182,7 @@ namespace Ibex
          Logger.getLogger().info("XSLT transform completed");
 
          FODocument doc = new FODocument();
+         stream.Position = 0;
          doc.generate(stream, new System.IO.FileStream("sql.pdf", System.IO.FileMode.Create, System.IO.FileAccess.Write));
       }
       catch(Exception ex) {
@@ -201,6 +203,108 @@ namespace Ibex
       }
       ms.Position = 0;
       return ms;
+   }
+
+   static void Main(string[] args) {
+      string foFile = null, pdfFile = null;
+      int transformAt = args.Length;
+      bool sql = false;
+      for (int i = 0; i < transformAt; i++) {
+         switch (args[i]) {
+            case "-transform": transformAt = i; break;
+            case "-sql": sql = true; break;
+            case "-fonts":
+               foreach (string font in FODocument.StandardFonts) {
+                  if (i + 1 == args.Length || font.Contains(args[i + 1])) {
+                     Console.WriteLine(font);
+                  }
+               }
+               return;
+            case "-level":
+               _level = args[++i] == "info" ? Level.INFO : args[i] == "severe" ? Level.SEVERE : Level.WARNING;
+               break;
+            case "-quiet": _consoleLogging = false; break;
+            case "-logfile": _logFileName = args[++i]; break;
+            case "-xsl": _xslFileName = args[++i]; break;
+            case "-quality": _quality = int.Parse(args[++i]); break;
+            case "-baseuri": case "-baseuri-xml": _baseURI_XML = args[++i]; break;
+            case "-baseuri-xsl": _baseURI_XSL = args[++i]; break;
+            case "-pdf-version": _pdfVersion = args[++i]; break;
+            case "-current": Directory.SetCurrentDirectory(args[++i]); break;
+            case "-storepngasjpeg": UserAgent.StorePNGAsJPEG = bool.Parse(args[++i]); break;
+            case "-pngstripalpha": UserAgent.PNGStripAlpha = true; break;
+            case "-line-height-normal":
+               UserAgent.LineHeightNormal = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture);
+               break;
+            case "-max-rows-before-rendering": case "-mrbr": UserAgent.MaxRowsBeforeRendering = int.Parse(args[++i]); break;
+            case "-log-font-matching-process": UserAgent.LogFontMatchingProcess = true; break;
+            case "-disable-bidi": UserAgent.DisableBIDI = true; break;
+            case "-overflow-is-hidden": UserAgent.OverflowIsVisible = false; break;
+            case "-page-height": UserAgent.PageHeight = args[++i]; break;
+            case "-webtimeout": UserAgent.WebRequestTimeout = int.Parse(args[++i]); break;
+            case "-nocache": UserAgent.DisableImageCaching = true; break;
+            case "-noexpand": UserAgent.ExpandLastCellOfFixedHeightTable = false; break;
+            case "-noresolve": UserAgent.ResolveBorders = false; break;
+            case "-decimals": UserAgent.DecimalsOnRGBColor = true; break;
+            case "-tiff-as-jpeg": UserAgent.TIFFAsJPEGNotPNG = true; break;
+            case "-force-svg-namespace": UserAgent.ForceSVGNamespace = true; break;
+            case "-disable-negative-leading": UserAgent.AllowNegativeLeading = false; break;
+            case "-msri": UserAgent.MaxSpanRearrangeIterations = int.Parse(args[++i]); break;
+            default:
+               if (args[i].StartsWith("-")) {
+                  usage();
+                  return;
+               }
+               if (foFile == null) {
+                  foFile = args[i];
+               } else {
+                  pdfFile = args[i];
+               }
+               break;
+         }
+      }
+      if (_consoleLogging) {
+         Logger.getLogger().addHandler(new Callback());
+      }
+      if (_logFileName != null) {
+         Logger.getLogger().addHandler(new FileHandler(_logFileName));
+      }
+      Logger.getLogger().setLevel(_level);
+      UserAgent.ImageQuality = _quality;
+      UserAgent.BaseURI_XML = _baseURI_XML;
+      UserAgent.BaseURI_XSL = _baseURI_XSL;
+
+      if (sql) {
+         testSql();
+      } else if (transformAt < args.Length) {
+         Hashtable param = new Hashtable();
+         for (int i = transformAt + 4; i < args.Length; i++) {
+            int eq = args[i].IndexOf('=');
+            param[args[i].Substring(0, eq)] = args[i].Substring(eq + 1);
+         }
+         transform(args[transformAt + 1], args[transformAt + 2], args[transformAt + 3], param);
+      } else if (foFile == null) {
+         usage();
+      } else {
+         pdfFile = pdfFile ?? Path.ChangeExtension(foFile, ".pdf");
+         if (_xslFileName != null) {
+            string xmlFile = foFile;
+            transform(xmlFile, _xslFileName, foFile = Path.GetTempFileName(), null);
+         }
+         try {
+            using (Stream fo = new FileStream(foFile, FileMode.Open, FileAccess.Read)) {
+               FODocument doc = new FODocument();
+               doc.PDFVersion = _pdfVersion;
+               doc.generate(fo, new FileStream(pdfFile, FileMode.Create, FileAccess.Write));
+            }
+         }
+         catch (Exception e) {
+            Logger.getLogger().severe(e.Message, e);
+         }
+         if (_xslFileName != null) {
+            File.Delete(foFile);
+         }
+      }
    }
    }
 }
