@@ -82,6 +82,7 @@ namespace Ibex
       try
       {
          conn = new SqlConnection(connectionString);
+         conn.Open();
          StringBuilder sb = new StringBuilder();
          sb.Append("SELECT 1             as Tag, ")
             .Append("NULL          as Parent,")
