@@ -111,7 +111,7 @@ namespace Ibex
             .Append("FOR XML EXPLICIT ");
          SqlCommand cmd = new SqlCommand(sb.ToString(), conn);
          cmd.CommandType = CommandType.Text;
-         XmlReader reader = cmd.ExecuteXmlReader();
+         cmd.ExecuteXmlReader();
          return "";
       }
       finally
@@ -155,7 +155,6 @@ namespace Ibex
    }
 
    static void testSql() {
-      IbexTester tester = new IbexTester();
       string connectionString = "server=(local);Integrated Security=SSPI;database=pubs";
       SqlConnection conn = null;
       try {
